@@ -455,7 +455,7 @@ namespace Ixrira.Events
                     throw new MissingFieldException("This game build does not expose the expected event fields.");
                 instance = this;
                 harmony = new Harmony(Id);
-                harmony.Patch(AccessTools.Method(typeof(LevelGenerator), "EnemySetup"), prefix: new HarmonyMethod(typeof(Plugin), nameof(BeforeEnemySetup)));
+                harmony.Patch(AccessTools.Method(typeof(LevelGenerator), "EnemySetup"), postfix: new HarmonyMethod(typeof(Plugin), nameof(BeforeEnemySetup)));
                 harmony.Patch(AccessTools.Method(typeof(EnemyDirector), "GetEnemy"), postfix: new HarmonyMethod(typeof(Plugin), nameof(AfterGetEnemy)) { priority = Priority.Last });
                 harmony.Patch(AccessTools.Method(typeof(PlayerHealth), nameof(PlayerHealth.UpdateHealthRPC)), postfix: new HarmonyMethod(typeof(Plugin), nameof(AfterHealthReplaced)));
                 harmony.Patch(AccessTools.Method(typeof(PlayerHealth), nameof(PlayerHealth.Heal)), prefix: new HarmonyMethod(typeof(Plugin), nameof(BeforeHeal)));
@@ -489,7 +489,7 @@ namespace Ixrira.Events
             }
             catch (Exception exception)
             {
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(Id);
                 instance = null;
                 Logger.LogError(exception);
                 enabled = false;
@@ -501,7 +501,7 @@ namespace Ixrira.Events
             SceneManager.activeSceneChanged -= SceneChanged;
             PhotonNetwork.NetworkingClient.EventReceived -= OnPhotonEvent;
             RestorePlayerEffects();
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Id);
             if (japaneseFont) Destroy(japaneseFont);
             if (selectionCursor) Destroy(selectionCursor);
             if (instance == this) instance = null;
