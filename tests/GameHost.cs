@@ -5,6 +5,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Ixrira.Events;
+using Newtonsoft.Json.Linq;
 using Photon.Pun;
 using Stubs;
 using UnityEngine;
@@ -91,6 +92,28 @@ static class GameHost
             Host.Step();
         Host.Step();
         Host.Step();
+    }
+
+    public static PlayerHealth Health => PlayerController.instance.playerAvatarScript.playerHealth;
+
+    /// <summary>
+    /// Loads with the console on, enters a level of a new run and commits the card.
+    /// </summary>
+    public static void Stage(string id, string settings = null)
+    {
+        Load(Developer, settings);
+        EnterLevel();
+        Choose(id);
+    }
+
+    /// <summary>
+    /// The packaged settings with one card changed.
+    /// </summary>
+    public static string Edit(string id, Action<JObject> change)
+    {
+        var settings = JObject.Parse(Packaged);
+        change((JObject)settings["Events"].First(card => (string)card["Id"] == id));
+        return settings.ToString();
     }
 
     public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
