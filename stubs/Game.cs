@@ -262,13 +262,7 @@ public class EnemyDirector : MonoBehaviour
 
 public class EnemyParent : MonoBehaviour
 {
-    public bool Spawned;
-
-    public void SpawnRPC()
-    {
-        Spawned = true;
-        GetComponent<EnemyHealth>().OnSpawn();
-    }
+    public void SpawnRPC() => GetComponent<EnemyHealth>().OnSpawn();
 }
 
 public class Enemy : MonoBehaviour

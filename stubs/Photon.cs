@@ -48,7 +48,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters) => Calls.Add((methodName, target, parameters));
     }
 
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { Others }
 
     public struct PhotonMessageInfo
     {
@@ -93,7 +93,7 @@ namespace Photon.Realtime
         public ReceiverGroup Receivers;
     }
 
-    public enum ReceiverGroup { Others, All, MasterClient }
+    public enum ReceiverGroup { Others, MasterClient }
 
     public class WebFlags
     {

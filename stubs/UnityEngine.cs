@@ -288,14 +288,12 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b, float a) { }
     }
 
     public struct Color32
     {
-        public byte r, g, b, a;
-        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color32(byte r, byte g, byte b, byte a) { }
     }
 
     public class Texture : Object
@@ -391,9 +389,9 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None, Return, Tab, Alpha1, Alpha2, Alpha3, F8 }
+    public enum KeyCode { Return, Tab, Alpha1, Alpha2, Alpha3, F8 }
     public enum EventType { Repaint, KeyDown, Used }
-    public enum CursorLockMode { None, Locked }
+    public enum CursorLockMode { None }
     public enum TextureFormat { RGBA32 }
     public enum FilterMode { Point }
     public enum TextureWrapMode { Clamp }
@@ -421,12 +419,10 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name;
     }
 
     public static class SceneManager
     {
-        static Scene active;
         public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
 
         /// <summary>
@@ -437,9 +433,7 @@ namespace UnityEngine.SceneManagement
         {
             foreach (var gameObject in Object.live.OfType<GameObject>().Where(item => item.parent == null && !Object.kept.Contains(item)).ToArray())
                 Object.Destroy(gameObject);
-            var before = active;
-            active = new Scene { name = sceneName };
-            activeSceneChanged?.Invoke(before, active);
+            activeSceneChanged?.Invoke(default, default);
         }
     }
 }
