@@ -16,6 +16,8 @@ public class EffectTests
         Assert.Equal((70, 70), (Health.maxHealth, Health.health));
         StatsManager.instance.SaveGame("check");
         Assert.Contains("\"playerHealth\":{\"local\":70}", System.IO.File.ReadAllText(System.IO.Path.Combine(Config, "check.es3")));
+        Health.UpdateHealthRPC(90, 100, false, false, default);
+        Assert.Equal((70, 70), (Health.maxHealth, Health.health));
     }
 
     [Fact]
