@@ -110,7 +110,7 @@ namespace Ixrira.Events
         }
         private static bool SupportedEffect(Card card)
         {
-            bool increasesStatistic = card.Effect == "maxHp" || card.Effect == "maxStamina";
+            bool playerMaximum = card.Effect == "maxHp" || card.Effect == "maxStamina";
             bool speed = card.Effect == "moveSpeed";
             if (card.Attribute == "debuff")
             {
@@ -118,7 +118,7 @@ namespace Ixrira.Events
                 bool healScale = card.Effect == "healScale";
                 bool enemyStat = card.Effect == "enemyHp" || card.Effect == "enemySpeed" || card.Effect == "enemyVision";
                 return (card.Effect == "apex" && !card.Permanent && card.Amount == 0)
-                    || (increasesStatistic && card.Amount >= -100 && card.Amount < 0)
+                    || (playerMaximum && card.Amount >= -100 && card.Amount < 0)
                     || (speed && card.Amount >= -90 && card.Amount < 0)
                     || (enemyStat && card.Amount > 0)
                     || (healScale && card.Amount >= -100 && card.Amount < 0)
@@ -136,7 +136,7 @@ namespace Ixrira.Events
             {
                 bool healScale = card.Effect == "healScale";
                 return (card.Effect == "heal" && !card.Permanent && card.Amount > 0)
-                    || ((increasesStatistic || speed) && card.Amount > 0 && (!card.Permanent || card.Amount <= 2))
+                    || ((playerMaximum || speed) && card.Amount > 0 && (!card.Permanent || card.Amount <= 2))
                     || (healScale && card.Amount > 0 && (!card.Permanent || card.Amount <= 2))
                     || (card.Effect == "enemyHp" && card.Amount >= -90 && card.Amount < 0 && (!card.Permanent || card.Amount >= -2))
                     || ((card.Effect == "enemySpeed" || card.Effect == "enemyVision") && card.Amount >= -90 && card.Amount < 0 && (!card.Permanent || card.Amount >= -2));

@@ -68,7 +68,7 @@ namespace Ixrira.Events
         static readonly FieldInfo DebugEnemies = AccessTools.Field(typeof(EnemyDirector), "debugEnemy");
         static readonly FieldInfo LevelNumber = AccessTools.Field(typeof(LevelUI), "textNumber");
         static readonly FieldInfo LevelMoon = AccessTools.Field(typeof(LevelUI), "textMoon");
-        static readonly FieldInfo MapActive = AccessTools.Field(typeof(MapToolController), "Active");
+        static readonly FieldInfo MapToolActive = AccessTools.Field(typeof(MapToolController), "Active");
         static readonly FieldInfo CurrentMenuPage = AccessTools.Field(typeof(MenuManager), "currentMenuPage");
         readonly Dictionary<EnemyHealth, int> enemyBaseHealth = new Dictionary<EnemyHealth, int>();
         readonly Dictionary<NavMeshAgent, float> enemyBaseSpeeds = new Dictionary<NavMeshAgent, float>();
@@ -466,7 +466,7 @@ namespace Ixrira.Events
                 if (EnemyCurrentHealth == null)
                     throw new MissingFieldException("Enemy health field unavailable.");
                 InstallEnemyAiPatches(harmony);
-                InstallAdvancedStagePatches(harmony);
+                InstallMapAndHunterAimPatches(harmony);
                 InstallExtractionPatches(harmony);
                 InstallValuableMassPatches(harmony);
                 // The audio and appraisal patches are installed only when some card uses the
@@ -838,7 +838,7 @@ namespace Ixrira.Events
             var controller = PlayerController.instance;
             ApplyStamina(controller, EffectiveModifier("maxStamina"));
             TraceAppliedStamina(controller);
-            movementMultiplier = MovementMultiplier(EffectiveModifier("moveSpeed"));
+            movementMultiplier = PercentMultiplier(EffectiveModifier("moveSpeed"));
             UpdateEnemyHealth();
             UpdateEnemyAiEffects();
             UpdateValuableMasses();
@@ -1086,27 +1086,27 @@ namespace Ixrira.Events
             if (networkVote)
                 header = networkSnapshot.Tied != null ? en ? "Host decides the tie" : "同票・ホストが決定" : (en ? "Event vote" : "イベント投票") + "   " + (totals == null ? 0 : totals.Sum()) + "/" + networkSnapshot.Eligible;
             GUI.Label(new Rect(rect.x, rect.y + 8f, width, 30f), header + "   " + Mathf.Max(0, Mathf.CeilToInt((float)remaining)) + " s", title);
-            var borderWidth = (width - 32f) / 3f;
+            var cardWidth = (width - 32f) / 3f;
             for (var index = 0; offer != null && index < offer.Length; index++)
             {
                 var card = offer[index];
-                var x = rect.x + 8f + index * (borderWidth + 8f);
+                var x = rect.x + 8f + index * (cardWidth + 8f);
                 var y = rect.y + 46f;
                 var previous = GUI.color;
                 if (networkVote && localVote == index) GUI.color = new Color(0.55f, 0.9f, 0.7f, 1f);
-                GUI.Box(new Rect(x, y, borderWidth, 184f), "");
+                GUI.Box(new Rect(x, y, cardWidth, 184f), "");
                 GUI.color = previous;
-                GUI.Label(new Rect(x + 8f, y + 7f, borderWidth - 16f, 38f), card.Icon + " " + (en ? card.En : card.Ja), body);
-                var durability = card.Permanent ? en ? "Permanent" : "永久型" : en ? "Single stage" : "単発型";
-                GUI.Label(new Rect(x + 8f, y + 46f, borderWidth - 16f, 28f), AttributeLabel(card, en) + "   " + durability + "   " + (en ? "Danger " : "危険度 ") + card.Danger + (card.Permanent ? "   ×" + DisplayCount(card.Id) : ""), body);
-                GUI.Label(new Rect(x + 8f, y + 77f, borderWidth - 16f, 61f), en ? card.DescriptionEn : card.DescriptionJa, body);
+                GUI.Label(new Rect(x + 8f, y + 7f, cardWidth - 16f, 38f), card.Icon + " " + (en ? card.En : card.Ja), body);
+                var kind = card.Permanent ? en ? "Permanent" : "永久型" : en ? "Single stage" : "単発型";
+                GUI.Label(new Rect(x + 8f, y + 46f, cardWidth - 16f, 28f), AttributeLabel(card, en) + "   " + kind + "   " + (en ? "Danger " : "危険度 ") + card.Danger + (card.Permanent ? "   ×" + DisplayCount(card.Id) : ""), body);
+                GUI.Label(new Rect(x + 8f, y + 77f, cardWidth - 16f, 61f), en ? card.DescriptionEn : card.DescriptionJa, body);
                 var buttonText = (en ? "Select" : "選択") + " [" + (index + 1) + "]";
                 if (networkVote)
                     buttonText = (en ? "Vote" : "投票") + " [" + (index + 1) + "]   " + (totals == null ? 0 : totals[index]) + (en ? " votes" : "票");
                 var enabled = GUI.enabled;
                 if (networkVote && networkSnapshot.Tied != null)
                     GUI.enabled = enabled && PhotonNetwork.IsMasterClient && networkSnapshot.Tied.Contains(index);
-                if (GUI.Button(new Rect(x + 8f, y + 146f, borderWidth - 16f, 28f), buttonText, buttonStyle))
+                if (GUI.Button(new Rect(x + 8f, y + 146f, cardWidth - 16f, 28f), buttonText, buttonStyle))
                     Choose(index);
                 GUI.enabled = enabled;
             }
@@ -1187,7 +1187,7 @@ namespace Ixrira.Events
 
         void DrawEventStatus()
         {
-            if (Event.current.type != EventType.Repaint || !GameManager.instance || !RunManager.instance || SemiFunc.IsMultiplayer() && (!NetworkActive || authorityChanged) || (!SemiFunc.RunIsLevel() && !SemiFunc.RunIsShop() || !MapToolController.instance || !LevelUI.instance || MapActive == null || !(bool)MapActive.GetValue(MapToolController.instance)))
+            if (Event.current.type != EventType.Repaint || !GameManager.instance || !RunManager.instance || SemiFunc.IsMultiplayer() && (!NetworkActive || authorityChanged) || (!SemiFunc.RunIsLevel() && !SemiFunc.RunIsShop() || !MapToolController.instance || !LevelUI.instance || MapToolActive == null || !(bool)MapToolActive.GetValue(MapToolController.instance)))
                 return;
             if (!((LevelNumber == null ? null : LevelNumber.GetValue(LevelUI.instance)) is TMPro.TextMeshProUGUI levelNumber) || !levelNumber.isActiveAndEnabled || !levelNumber.canvas)
                 return;
@@ -1243,8 +1243,8 @@ namespace Ixrira.Events
         {
             rect.GetWorldCorners(hudCorners);
             var center = (hudCorners[0] + hudCorners[3]) / 2f;
-            return camera ? (Vector2)camera.WorldToViewportPoint(center) : WrapNonAlloc(RectTransformUtility.WorldToScreenPoint(null, center));
-            Vector2 WrapNonAlloc(Vector2 point) => new Vector2(point.x / Screen.width, point.y / Screen.height);
+            return camera ? (Vector2)camera.WorldToViewportPoint(center) : ScreenToViewport(RectTransformUtility.WorldToScreenPoint(null, center));
+            Vector2 ScreenToViewport(Vector2 point) => new Vector2(point.x / Screen.width, point.y / Screen.height);
         }
 
         static string Describe(Card card, bool en)
@@ -1333,12 +1333,12 @@ namespace Ixrira.Events
 
         string LogEnemyRanks()
         {
-            var d = FindFirstObjectByType<EnemyDirector>();
-            if (!d) return "Enemy director unavailable.";
+            var director = FindFirstObjectByType<EnemyDirector>();
+            if (!director) return "Enemy director unavailable.";
             for (int i = 1; i <= 3; i++)
             {
                 var field = AccessTools.Field(typeof(EnemyDirector), "enemiesDifficulty" + i);
-                var list = field == null ? null : field.GetValue(d) as List<EnemySetup>;
+                var list = field == null ? null : field.GetValue(director) as List<EnemySetup>;
                 Logger.LogInfo("Tier " + i + ": " + (list == null ? "unavailable" : string.Join(", ", list.Where(e => e).Select(e => e.name).ToArray())));
             }
             return "Enemy tiers written to BepInEx log.";
@@ -1359,9 +1359,9 @@ namespace Ixrira.Events
 
         /// <summary>
         /// Turns a percentage into a factor with a floor of 0.1. +30 gives 1.3, and -95 is held at
-        /// 0.1. Several other effects use it for the same purpose.
+        /// 0.1. Movement speed and several other effects use it.
         /// </summary>
-        static float MovementMultiplier(int percent)
+        static float PercentMultiplier(int percent)
         {
             return Math.Max(0.1f, 1f + percent / 100f);
         }
@@ -1481,7 +1481,7 @@ namespace Ixrira.Events
         {
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             var level = SemiFunc.RunIsLevel();
-            enemyVisionMultiplier = level ? MovementMultiplier(run.Modifier(definitions, "enemyVision")) : 1f;
+            enemyVisionMultiplier = level ? PercentMultiplier(run.Modifier(definitions, "enemyVision")) : 1f;
             var modifier = level ? run.Modifier(definitions, "enemySpeed") : 0;
             if (modifier == enemySpeedModifier) return;
             if (modifier == 0) { RestoreEnemySpeeds(); return; }
@@ -1524,7 +1524,7 @@ namespace Ixrira.Events
                 return;
             }
             instance.enemyBaseSpeeds[agent] = native;
-            agent.speed = native * MovementMultiplier(instance.enemySpeedModifier);
+            agent.speed = native * PercentMultiplier(instance.enemySpeedModifier);
         }
 
         static float ScaleEnemyVision(float native)
@@ -1631,7 +1631,7 @@ namespace Ixrira.Events
             var durability = detector.durability;
             if (!instance || !detector.isValuable || !GameManager.instance || !RunManager.instance || !SemiFunc.RunIsLevel() || !SemiFunc.IsMasterClientOrSingleplayer() || instance.run.Active == null || instance.run.Active.Effect != "durability")
                 return durability;
-            return Mathf.Clamp(durability * MovementMultiplier(instance.run.Active.Amount), 0f, 100f);
+            return Mathf.Clamp(durability * PercentMultiplier(instance.run.Active.Amount), 0f, 100f);
         }
 
         static IEnumerable<CodeInstruction> ModifyRoundQuota(IEnumerable<CodeInstruction> instructions)
@@ -1816,7 +1816,7 @@ namespace Ixrira.Events
             adjusted = original;
             if (original <= 0f || valuableOriginalAppraisals.ContainsKey(item))
                 return false;
-            var multiplier = MovementMultiplier(run.Active.Amount);
+            var multiplier = PercentMultiplier(run.Active.Amount);
             adjusted = Mathf.Max(1f, Mathf.Round(original * multiplier));
             valuableOriginalAppraisals.Add(item, original);
             OriginalValue.SetValue(item, adjusted);
@@ -1872,7 +1872,7 @@ namespace Ixrira.Events
                 return;
             }
             instance.valuableBaseMasses[body] = native;
-            body.mass = Mathf.Max(0.001f, native * MovementMultiplier(instance.valuableMassModifier));
+            body.mass = Mathf.Max(0.001f, native * PercentMultiplier(instance.valuableMassModifier));
         }
 
         static IEnumerable<CodeInstruction> InterceptValuableMass(IEnumerable<CodeInstruction> instructions)
@@ -2033,7 +2033,7 @@ namespace Ixrira.Events
                 yield return code;
             }
         }
-        static void InstallAdvancedStagePatches(Harmony harmony)
+        static void InstallMapAndHunterAimPatches(Harmony harmony)
         {
             if (NativeMapActive == null || NativeMapParent == null)
                 throw new MissingFieldException("Native map visibility fields unavailable.");
