@@ -1085,7 +1085,7 @@ namespace Ixrira.Events
             var header = en ? "Choose an event" : "イベントを選択";
             if (networkVote)
                 header = networkSnapshot.Tied != null ? en ? "Host decides the tie" : "同票・ホストが決定" : (en ? "Event vote" : "イベント投票") + "   " + (totals == null ? 0 : totals.Sum()) + "/" + networkSnapshot.Eligible;
-            GUI.Label(new Rect(rect.x, rect.y + 8f, width, 30f), header + "   " + Mathf.Max(0, Mathf.CeilToInt((float)remaining)) + " s", title);
+            GUI.Label(new Rect(rect.x, rect.y + 8f, width, 30f), header + "   " + Mathf.Max(0, Mathf.CeilToInt(remaining)) + " s", title);
             var cardWidth = (width - 32f) / 3f;
             for (var index = 0; offer != null && index < offer.Length; index++)
             {
