@@ -1309,9 +1309,10 @@ namespace Ixrira.Events
                     deadline = Time.realtimeSinceStartup + 25f;
                     return "Offer: " + string.Join(", ", offer.Select(c => c.Id).ToArray());
                 case "clear":
-                    // When an effect was cleared, the assignment cancels any pending heal and the
-                    // message is always the success text.
-                    return run.ClearActive() ? (healPending = false) || true ? "Single-stage effect cleared. Completed heals, appraisals, quotas and spawned enemies are retained." : "" : "No single-stage effect is active.";
+                    if (!run.ClearActive()) return "No single-stage effect is active.";
+                    // Clearing the effect also cancels a pending heal.
+                    healPending = false;
+                    return "Single-stage effect cleared. Completed heals, appraisals, quotas and spawned enemies are retained.";
                 case "reset":
                     run.ClearPermanent(definitions);
                     return "Permanent stacks reset.";
